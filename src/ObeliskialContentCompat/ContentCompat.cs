@@ -3191,7 +3191,7 @@ namespace ObeliskialContentCompat
         }
 
         // Lowercase, without '_', ' ' and '-'.
-        private static string Normalize(string s)
+        internal static string Normalize(string s)
         {
             // "Trait_Card-For All" gives "traitcardforall". NormalizeId, by contrast, removes only
             // spaces.

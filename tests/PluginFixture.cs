@@ -1,0 +1,60 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts the plug-in once a process, as the host does: writes a BepInEx folder, creates the
+    /// game's singletons, adds the plug-in to a GameObject and steps the game's content routine.
+    /// </summary>
+    public sealed class PluginFixture
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "contentcompat-" + Guid.NewGuid().ToString("N"));
+        public readonly StringWriter Output = new StringWriter();
+        public readonly Globals Globals;
+
+        public PluginFixture()
+        {
+            string mod = Path.Combine(Root, "config", "Obeliskial_importing", "testmod");
+            Write(mod, "trait/eagleeye.json", "{ \"ID\": \"eagleeye\", \"TraitName\": \"Eagle Eye\", \"Description\": \"Aim.\", \"Activation\": \"BeginTurn\", \"KeyNotes\": \"focused\" }");
+            Write(mod, "trait/quickshot.json", "{ \"ID\": \"quickshot\", \"TraitName\": \"Quicker Shot\" }");
+            Write(mod, "trait/bad.json", "{ \"ID\": ");
+            Write(mod, "keynotes/focused.json", "{ \"ID\": \"focused\" }");
+            Write(mod, "perk/sharp.json", "{}");
+            Write(mod, "subclass/rangerfile.json", "{ \"SubClassName\": \"Ranger\", \"HeroClassSecondary\": \"Warrior\", \"Blocked\": true, \"AutoUnlock\": true, \"Trait0\": \"eagleeye\" }");
+            Write(mod, "card/longshot.json", "{ \"id\": \"longshot\", \"cardName\": \"Long Shot\", \"cardClass\": \"Scout\", \"cardTypes\": [\"Ranged_Attack\"], \"energy_cost\": \"2\", "
+                + "\"description\": { \"descriptionId\": \"c_arrowshot_desc\" }, \"upgradesToRare\": \"longshotrare\", \"addCardList\": [\"arrowshot\", \"nosuchcard\", \"longshotrare\"], \"unknownProperty\": 1, \"cardClassSecondary\": 3 }");
+            Write(mod, "card/longshotrare.json", "{ \"id\": \"longshotrare\", \"cardName\": \"Long Shot\", \"cardUpgraded\": \"Rare\", \"upgradedFrom\": \"longshot\", \"energyCost\": \"x\" }");
+            Write(mod, "card/volley.json", "{ \"energyCost\": 1 }");
+            Write(mod, "card/broken.json", "{ \"id\": ");
+            Console.SetOut(TextWriter.Synchronized(Output));
+            Paths.BepInExRootPath = Root;
+            Globals = new GameObject("Globals").AddComponent<Globals>();
+            new GameObject("BepInEx_Manager").AddComponent<ObeliskialContentCompat.ContentCompat>();
+            Coroutine content = Globals.CreateGameContent();
+            while (content.Routine.MoveNext()) { }
+        }
+
+        private static void Write(string mod, string relative, string text)
+        {
+            string path = Path.Combine(mod, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        public string Log { get { return Output.ToString(); } }
+
+        public IDictionary Dict(string field)
+        {
+            return (IDictionary)typeof(Globals).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Globals);
+        }
+    }
+
+    [CollectionDefinition("plugin")]
+    public class PluginCollection : ICollectionFixture<PluginFixture> { }
+}
