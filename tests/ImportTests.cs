@@ -33,7 +33,7 @@ namespace Tests
             SubClassData ranger = (SubClassData)f.Dict("_SubClassSource")["ranger"];
             Assert.Same(trait, ranger.Trait0);
             Assert.Same(ranger.Trait0, Globals.Instance.GetSubClassData("ranger").Trait0);
-            Assert.Contains("Imported 5 items + 3 cards", f.Log);
+            Assert.Contains("Imported 7 items + 3 cards", f.Log);
         }
 
         [Fact]
@@ -55,9 +55,8 @@ namespace Tests
         public void VanillaMergeFillsWhatTheFileLeavesOutAndExtendsGameCards()
         {
             SubClassData ranger = (SubClassData)f.Dict("_SubClassSource")["ranger"];
-            Assert.Equal("rangerbow", ranger.Item.Id);
             Assert.Equal("quickshot", ranger.Trait1A.Id);
-            Assert.Equal("rangerportrait", ranger.SpritePortrait.name);
+            Assert.Equal("rangerportraitgrande", ranger.SpritePortraitGrande.name);
             CardRealtimeData volley = (CardRealtimeData)f.Dict("_Cards")["volley"];
             Assert.Equal(1, volley.EnergyCost);
             Assert.Equal("Volley", volley.CardName);

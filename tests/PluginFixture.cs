@@ -17,6 +17,7 @@ namespace Tests
         public readonly string Root = Path.Combine(Path.GetTempPath(), "contentcompat-" + Guid.NewGuid().ToString("N"));
         public readonly StringWriter Output = new StringWriter();
         public readonly Globals Globals;
+        public readonly System.Collections.Generic.List<string> TraitIdsBeforeImport;
 
         public PluginFixture()
         {
@@ -26,13 +27,25 @@ namespace Tests
             Write(mod, "trait/bad.json", "{ \"ID\": ");
             Write(mod, "keynotes/focused.json", "{ \"ID\": \"focused\" }");
             Write(mod, "perk/sharp.json", "{}");
-            Write(mod, "subclass/rangerfile.json", "{ \"SubClassName\": \"Ranger\", \"HeroClassSecondary\": \"Warrior\", \"Blocked\": true, \"AutoUnlock\": true, \"Trait0\": \"eagleeye\" }");
+            Write(mod, "subclass/rangerfile.json", "{ \"SubClassName\": \"Ranger\", \"HeroClassSecondary\": \"Warrior\", \"Blocked\": true, \"AutoUnlock\": true, \"Trait0\": \"eagleeye\", "
+                + "\"Item\": \"{\\\"ID\\\": \\\"huntersbow\\\", \\\"CardToGain\\\": \\\"longshot\\\", \\\"CardToGainList\\\": [\\\"arrowshot\\\", \\\"nosuchcard\\\"]}\", "
+                + "\"SpritePortrait\": \"portrait\", \"SpriteBorder\": \"frame\", \"SpriteSilueta\": \"bowicon\" }");
+            Write(mod, "skin/huntress.json", "{ \"SkinSubclass\": \"ranger\", \"SkinGo\": \"huntressfigure\", \"SpritePortrait\": \"frame\" }");
+            Write(mod, "npc/wolf.json", "{ \"GameObjectAnimated\": \"wolfclone\" }");
+            Write(mod, "gameObject/huntress.json", "{ \"BaseGameObjectID\": \"rangerfigure\", \"NewGameObjectID\": \"huntressfigure\", \"ScaleX\": 1.2, \"Flip\": true, \"SpriteToUse\": \"frame\" }");
+            Write(mod, "gameObject/wolf.json", "{ \"BaseGameObjectID\": \"figure\", \"NewGameObjectID\": \"wolfclone\" }");
+            Write(mod, "sprite/notes.png", "not an image");
+            foreach (string png in new[] { "portrait.png", "frame.png" })
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "data", png), Path.Combine(mod, "sprite", png));
             Write(mod, "card/longshot.json", "{ \"id\": \"longshot\", \"cardName\": \"Long Shot\", \"cardClass\": \"Scout\", \"cardTypes\": [\"Ranged_Attack\"], \"energy_cost\": \"2\", "
-                + "\"description\": { \"descriptionId\": \"c_arrowshot_desc\" }, \"upgradesToRare\": \"longshotrare\", \"addCardList\": [\"arrowshot\", \"nosuchcard\", \"longshotrare\"], \"unknownProperty\": 1, \"cardClassSecondary\": 3 }");
-            Write(mod, "card/longshotrare.json", "{ \"id\": \"longshotrare\", \"cardName\": \"Long Shot\", \"cardUpgraded\": \"Rare\", \"upgradedFrom\": \"longshot\", \"energyCost\": \"x\" }");
+                + "\"description\": { \"descriptionId\": \"c_arrowshot_desc\" }, \"upgradesToRare\": \"longshotrare\", \"addCardList\": [\"arrowshot\", \"nosuchcard\", \"longshotrare\"], \"unknownProperty\": 1, \"cardClassSecondary\": 3, "
+                + "\"item\": \"{\\\"ID\\\": \\\"quiver\\\", \\\"CardToGain\\\": \\\"volley\\\"}\", \"sounds\": { \"soundHit\": \"bowhit\", \"soundRelease\": \"arrow release\", \"soundReleaseFemale\": \"wolfhowl\" } }");
+            Write(mod, "card/longshotrare.json", "{ \"id\": \"longshotrare\", \"cardName\": \"Long Shot\", \"cardUpgraded\": \"Rare\", \"upgradedFrom\": \"longshot\", \"energyCost\": \"x\", "
+                + "\"soundHit\": \"neverthere\", \"soundRelease\": \"latearrow\", \"soundReleaseFemale\": \"latehowl\" }");
             Write(mod, "card/volley.json", "{ \"energyCost\": 1 }");
             Write(mod, "card/broken.json", "{ \"id\": ");
             Console.SetOut(TextWriter.Synchronized(Output));
+            TraitIdsBeforeImport = Obeliskial_Content.Content.medsCustomTraitsSource;
             Paths.BepInExRootPath = Root;
             Globals = new GameObject("Globals").AddComponent<Globals>();
             new GameObject("BepInEx_Manager").AddComponent<ObeliskialContentCompat.ContentCompat>();

@@ -25,6 +25,12 @@ namespace Host
             Coroutine content = globals.CreateGameContent();
             while (content.Routine.MoveNext()) { }
             PrintGlobals(globals);
+            PrintItemsSpritesAndClones(globals);
+            // The game loads more clips later (a scene, a bundle); card sounds missing at import resolve then.
+            new AudioClip { name = "latearrow" };
+            new AudioClip { name = "latehowl" };
+            PrintCardSounds(globals);
+            Console.WriteLine("published trait ids: " + string.Join(",", Obeliskial_Content.Content.medsCustomTraitsSource));
             return 0;
         }
 
@@ -40,6 +46,45 @@ namespace Host
                 IDictionary dict = (IDictionary)f.GetValue(g);
                 foreach (DictionaryEntry de in dict)
                     Console.WriteLine(f.Name + "[" + de.Key + "] " + Describe(de.Value));
+            }
+        }
+
+        private static void PrintItemsSpritesAndClones(Globals g)
+        {
+            foreach (DictionaryEntry de in Dict(g, "_ItemDataSource"))
+            {
+                ItemData item = (ItemData)de.Value;
+                Console.WriteLine("item " + de.Key + ": cardToGain=" + item.CardToGain?.id
+                    + " cardToGainList=[" + string.Join(",", (item.CardToGainList ?? new System.Collections.Generic.List<CardDataNew>()).Select(c => c.id)) + "]");
+            }
+            foreach (string field in new[] { "_SubClassSource", "_SkinDataSource" })
+                foreach (DictionaryEntry de in Dict(g, field))
+                    foreach (FieldInfo f in de.Value.GetType().GetFields().Where(f => f.FieldType == typeof(Sprite)))
+                    {
+                        Sprite sp = (Sprite)f.GetValue(de.Value);
+                        if (sp != null) Console.WriteLine("sprite " + de.Key + "." + f.Name + ": '" + sp.name + "' size=" + sp.bounds.size + " pivot=" + sp.pivot + " ppu=" + sp.pixelsPerUnit);
+                    }
+            foreach (DictionaryEntry de in Dict(g, "_SkinDataSource"))
+            {
+                GameObject go = ((SkinData)de.Value).SkinGo;
+                if (go == null) continue;
+                Console.WriteLine("skin " + de.Key + " figure '" + go.name + "' scale=" + go.transform.localScale + " under '" + go.transform.parent?.gameObject.name + "' renderers: "
+                    + string.Join(", ", go.GetComponentsInChildren<SpriteRenderer>(true).Select(r => r.gameObject.name + "=" + r.sprite?.name)));
+            }
+        }
+
+        private static void PrintCardSounds(Globals g)
+        {
+            SubClassData maleSub = (SubClassData)Dict(g, "_SubClassSource")["ranger"];
+            SubClassData femaleSub = UnityEngine.Object.Instantiate(maleSub);
+            femaleSub.Female = true;
+            Hero male = new Hero { Id = "male", HeroData = new HeroData { HeroSubClass = maleSub } };
+            Hero female = new Hero { Id = "female", HeroData = new HeroData { HeroSubClass = femaleSub } };
+            foreach (DictionaryEntry de in Dict(g, "_CardsSource"))
+            {
+                Cards.Data.SoundData sd = ((CardDataNew)de.Value).sounds;
+                string first = "release(female)=" + sd.GetSoundRelease(female, null)?.name;
+                Console.WriteLine("sounds " + de.Key + ": hit=" + sd.GetSoundHit()?.name + " " + first + " release(male)=" + sd.GetSoundRelease(male, null)?.name);
             }
         }
 

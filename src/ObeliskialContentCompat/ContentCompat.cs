@@ -1931,7 +1931,7 @@ namespace ObeliskialContentCompat
                         try
                         {
                             Texture2D tex = LoadPngTexture(file);
-                            if (tex == null) continue;
+                            if (tex == null) { Log.LogWarning("[sprite] '" + name + "' is not an image"); continue; }
                             // Imported sprites start centered at 100 pixels per unit.
                             // ApplySlotRule later resizes the ones used in portrait and frame
                             // slots.
@@ -2223,7 +2223,7 @@ namespace ObeliskialContentCompat
             AudioClip femaleClip = female ? ResolveAudio(femaleName) : null;
             AudioClip clip = femaleClip ?? ResolveAudio(releaseName);
             if (clip == null) return;
-            CardImporter.ApplySound(__instance, null, clip, femaleClip);
+            CardImporter.ApplySound(__instance, null, femaleClip == null ? clip : null, femaleClip);
             __result = clip;
         }
 
@@ -2535,7 +2535,7 @@ namespace ObeliskialContentCompat
                 {
                     try
                     {
-                        object inner = ConvertToken(JToken.Parse(text), targetType);
+                        object inner = targetType == typeof(ItemData) ? ResolveAnyReference(token.ToString(), targetType) : ConvertToken(JToken.Parse(text), targetType);
                         if (inner != null && !(inner is PendingMarker)) return inner;
                     }
                     catch { }

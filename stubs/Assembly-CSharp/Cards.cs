@@ -103,7 +103,7 @@ namespace Cards.Data
         // A female hero or NPC gets the female release when there is one.
         public AudioClip GetSoundRelease(Hero hero, NPC npc)
         {
-            bool female = hero != null ? hero.HeroData.HeroSubClass.Female : npc != null && npc.NpcData.Female;
+            bool female = hero != null ? hero.HeroData?.HeroSubClass != null && hero.HeroData.HeroSubClass.Female : npc?.NpcData != null && npc.NpcData.Female;
             return female && soundReleaseFemale != null ? soundReleaseFemale : soundRelease;
         }
     }

@@ -104,6 +104,9 @@ public class Globals : MonoBehaviour
         _SkinDataSource["rangerdefault"] = skin;
         NPCData wolf = Make<NPCData>("wolf", n => { n.NPCName = "Wolf"; n.Female = true; n.GameObjectAnimated = new GameObject("wolffigure"); });
         _NPCsSource[wolf.Id] = wolf;
+        AudioManager.Instance.audioLibrary["bowhit"] = new AudioClip { name = "bowhit" };
+        AudioManager.Instance.audioArrayNew = new[] { new AudioClip { name = "Arrow_Release" } };
+        Resources.Add("Audio/wolfhowl", new AudioClip { name = "wolfhowl" });
         yield return null;
 
         foreach (KeyValuePair<string, SubClassData> kv in _SubClassSource) _SubClass[kv.Key] = Instantiate(kv.Value);

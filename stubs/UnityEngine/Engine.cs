@@ -82,8 +82,8 @@ namespace UnityEngine
 
     public class Transform : Component
     {
-        private Transform parentTransform;
-        internal readonly List<Transform> children = new List<Transform>();
+        internal Transform parentTransform;
+        internal List<Transform> children = new List<Transform>();
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = new Vector3(1f, 1f, 1f);
@@ -184,8 +184,8 @@ namespace UnityEngine
                 Component cc = (Component)c.ShallowCopy();
                 if (cc is Transform ct)
                 {
-                    typeof(Transform).GetField("parentTransform", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ct, null);
-                    ct.children.Clear();
+                    ct.parentTransform = null;
+                    ct.children = new List<Transform>();
                 }
                 cc.gameObject = copy;
                 copy.components.Add(cc);
