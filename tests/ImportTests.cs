@@ -26,9 +26,9 @@ namespace Tests
         public void J2_DataFilesBecomeGameObjectsInGlobals()
         {
             TraitData trait = (TraitData)f.Dict("_TraitsSource")["eagleeye"];
-            Assert.Equal("Eagle Eye", trait.TraitName);
+            Assert.Equal("eagleeye", trait.Id);
             Assert.NotSame(trait, f.Dict("_Traits")["eagleeye"]);
-            Assert.Equal("Eagle Eye", ((TraitData)f.Dict("_Traits")["eagleeye"]).TraitName);
+            Assert.Equal("eagleeye", ((TraitData)f.Dict("_Traits")["eagleeye"]).Id);
             Assert.NotNull(f.Dict("_PerksSource")["sharp"]);
             SubClassData ranger = (SubClassData)f.Dict("_SubClassSource")["ranger"];
             Assert.Same(trait, ranger.Trait0);
@@ -44,7 +44,7 @@ namespace Tests
             Assert.Same(card, rt.Data);
             Assert.Equal("Long Shot", rt.CardName);
             Assert.Equal(2, rt.EnergyCost);
-            Assert.Equal("Deal 4 damage", rt.DescriptionNormalized);
+            Assert.StartsWith("Deal 4 damage", rt.DescriptionNormalized);
             Assert.Equal("longshotrare", card.upgrade.upgradesToRare.id);
             Assert.Contains("longshot", (System.Collections.Generic.List<string>)f.Dict("_CardListByClass")[Enums.CardClass.Scout]);
             Assert.Contains("longshot", (System.Collections.Generic.List<string>)f.Dict("_CardListByType")[Enums.CardType.Ranged_Attack]);

@@ -35,11 +35,15 @@ namespace Tests
             Write(mod, "gameObject/huntress.json", "{ \"BaseGameObjectID\": \"rangerfigure\", \"NewGameObjectID\": \"huntressfigure\", \"ScaleX\": 1.2, \"Flip\": true, \"SpriteToUse\": \"frame\" }");
             Write(mod, "gameObject/wolf.json", "{ \"BaseGameObjectID\": \"figure\", \"NewGameObjectID\": \"wolfclone\" }");
             Write(mod, "sprite/notes.png", "not an image");
+            Write(Path.Combine(Root, "plugins", "textmod"), "moretranslations.txt", "");
+            Write(Path.Combine(Root, "plugins", "textmod"), "English_traits.txt", "Eagle Eye=Hawk Eye\nEagle Eye_description=Sharp.\nnoequals\n=empty\n");
+            Write(Path.Combine(Root, "plugins", "othermod"), "English_traits.txt", "Quick Shot=Not read\n");
             foreach (string png in new[] { "portrait.png", "frame.png" })
                 File.Copy(Path.Combine(AppContext.BaseDirectory, "data", png), Path.Combine(mod, "sprite", png));
             Write(mod, "card/longshot.json", "{ \"id\": \"longshot\", \"cardName\": \"Long Shot\", \"cardClass\": \"Scout\", \"cardTypes\": [\"Ranged_Attack\"], \"energy_cost\": \"2\", "
                 + "\"description\": { \"descriptionId\": \"c_arrowshot_desc\" }, \"upgradesToRare\": \"longshotrare\", \"addCardList\": [\"arrowshot\", \"nosuchcard\", \"longshotrare\"], \"unknownProperty\": 1, \"cardClassSecondary\": 3, "
-                + "\"item\": \"{\\\"ID\\\": \\\"quiver\\\", \\\"CardToGain\\\": \\\"volley\\\"}\", \"sounds\": { \"soundHit\": \"bowhit\", \"soundRelease\": \"arrow release\", \"soundReleaseFemale\": \"wolfhowl\" } }");
+                + "\"item\": \"{\\\"ID\\\": \\\"quiver\\\", \\\"CardToGain\\\": \\\"volley\\\", \\\"AuraCurseSetted\\\": \\\"darkflame\\\", \\\"AuracurseGain1\\\": \\\"darkflame\\\", "
+                + "\\\"AuracurseGain1SpecialValue\\\": {\\\"Use\\\": true, \\\"Name\\\": \\\"AuracurseSetCharges\\\", \\\"Multiplier\\\": 1.5}}\", \"sounds\": { \"soundHit\": \"bowhit\", \"soundRelease\": \"arrow release\", \"soundReleaseFemale\": \"wolfhowl\" } }");
             Write(mod, "card/longshotrare.json", "{ \"id\": \"longshotrare\", \"cardName\": \"Long Shot\", \"cardUpgraded\": \"Rare\", \"upgradedFrom\": \"longshot\", \"energyCost\": \"x\", "
                 + "\"soundHit\": \"neverthere\", \"soundRelease\": \"latearrow\", \"soundReleaseFemale\": \"latehowl\" }");
             Write(mod, "card/volley.json", "{ \"energyCost\": 1 }");

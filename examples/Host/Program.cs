@@ -31,6 +31,7 @@ namespace Host
             new AudioClip { name = "latehowl" };
             PrintCardSounds(globals);
             Console.WriteLine("published trait ids: " + string.Join(",", Obeliskial_Content.Content.medsCustomTraitsSource));
+            PlayGameCalls(globals);
             return 0;
         }
 
@@ -85,6 +86,38 @@ namespace Host
                 Cards.Data.SoundData sd = ((CardDataNew)de.Value).sounds;
                 string first = "release(female)=" + sd.GetSoundRelease(female, null)?.name;
                 Console.WriteLine("sounds " + de.Key + ": hit=" + sd.GetSoundHit()?.name + " " + first + " release(male)=" + sd.GetSoundRelease(male, null)?.name);
+            }
+        }
+
+        // What the game calls on the imported content: hovers, unlocks, trait assignment, items, hero selection.
+        private static void PlayGameCalls(Globals g)
+        {
+            foreach (DictionaryEntry de in Dict(g, "_Traits"))
+            {
+                TraitRollOver roll = new GameObject("trait").AddComponent<TraitRollOver>();
+                roll.SetTrait((TraitData)de.Value, 0);
+                typeof(TraitRollOver).GetMethod("OnMouseEnter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(roll, null);
+                Console.WriteLine("hover " + de.Key + ": " + PopupManager.Instance.Shown);
+            }
+            foreach (DictionaryEntry de in Dict(g, "_SubClass"))
+            {
+                SubClassData sc = (SubClassData)de.Value;
+                Console.WriteLine("unlocked " + de.Key + ": " + PlayerManager.Instance.IsHeroUnlocked((string)de.Key));
+                Hero hero = new Hero { Id = sc.Id, SubclassName = sc.SubClassName, HeroData = new HeroData { HeroSubClass = sc }, Traits = new[] { "oldtrait", "", "", "", "" } };
+                hero.AssignTrait(sc.Trait0.Id);
+                Console.WriteLine("assign " + de.Key + " level 0 over 'oldtrait': [" + string.Join(",", hero.Traits) + "]");
+                new GameObject("heroselection").AddComponent<HeroSelection>().Init(sc, "huntress");
+                new GameObject("charpopup").AddComponent<CharPopupMini>().SetPortrait(sc);
+            }
+            foreach (DictionaryEntry de in Dict(g, "_ItemDataSource"))
+            {
+                ItemData item = (ItemData)de.Value;
+                if (item.AuraCurseSetted == null || item.AuracurseGain1 == null) continue;
+                NPC target = new NPC { Id = "target" };
+                target.SetAuraTrait(null, item.AuraCurseSetted.Id, 3, false);
+                int before = target.GetAuraCharges(item.AuracurseGain1.Id);
+                new Item().DoItemData(target, item.Id, 0, null, "", item, new Hero { Id = "hero" }, 0, null, item.Activation);
+                Console.WriteLine("item " + de.Key + " on a target with 3 " + item.AuraCurseSetted.Id + ": +" + (target.GetAuraCharges(item.AuracurseGain1.Id) - before) + " " + item.AuracurseGain1.Id);
             }
         }
 

@@ -1762,6 +1762,8 @@ namespace ObeliskialContentCompat
         {
             try
             {
+                // Imported border and locked frames are rebased before the game puts them on.
+                for (int i = 1; i < __args.Length && i < 3; i++) __args[i] = RebaseFrameSprite(__args[i] as Sprite, i == 1 ? "border" : "locked");
                 SubClassData sc = new HarmonyLib.Traverse(__instance).Field("subClassData").GetValue<SubClassData>();
                 string sub = sc == null ? "?" : sc.Id;
                 Log.LogInfo("[heroframe] SetSprite sub=" + sub
