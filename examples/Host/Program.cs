@@ -32,6 +32,9 @@ namespace Host
             PrintCardSounds(globals);
             Console.WriteLine("published trait ids: " + string.Join(",", Obeliskial_Content.Content.medsCustomTraitsSource));
             PlayGameCalls(globals);
+            string config = System.IO.Path.Combine(Paths.BepInExRootPath, "config");
+            if (System.IO.File.Exists(System.IO.Path.Combine(config, "battle_trace.on")) || System.IO.File.Exists(System.IO.Path.Combine(config, "trait_dispatch_fix.on")))
+                PlayBattleTurn(globals);
             return 0;
         }
 
@@ -119,6 +122,33 @@ namespace Host
                 new Item().DoItemData(target, item.Id, 0, null, "", item, new Hero { Id = "hero" }, 0, null, item.Activation);
                 Console.WriteLine("item " + de.Key + " on a target with 3 " + item.AuraCurseSetted.Id + ": +" + (target.GetAuraCharges(item.AuracurseGain1.Id) - before) + " " + item.AuracurseGain1.Id);
             }
+        }
+
+        // One battle turn: the match coroutine with its decks, frames of Update, a trait fired, a game log line, an engine error.
+        private static void PlayBattleTurn(Globals g)
+        {
+            MatchManager mm = new GameObject("MatchManager").AddComponent<MatchManager>();
+            SubClassData sc = g.GetSubClassData("ranger");
+            Hero hero = new Hero
+            {
+                Id = "ranger", SubclassName = sc.SubClassName, HeroData = new HeroData { HeroSubClass = sc },
+                Traits = new[] { sc.Trait0.Id, sc.Trait1A.Id, sc.Trait1B.Id },
+                Cards = sc.Cards.SelectMany(c => Enumerable.Repeat(c.Card.id, c.UnitsInDeck)).ToList(),
+                HeroItem = new GameObject("heroitem").AddComponent<CharacterItem>(),
+            };
+            mm.SetTeams(new Character[] { hero }, new Character[] { new NPC { Id = "wolf", NpcData = (NPCData)Dict(g, "_NPCs")["wolf"], Cards = { "bite", "bite" } } });
+            IEnumerator match = mm.Start();
+            while (match.MoveNext()) { Time.frameCount++; mm.Update(); }
+            for (int i = 0; i < 120; i++) { Time.frameCount++; mm.Update(); }
+            bool fired = hero.ActivateTrait(Enums.EventActivation.BeginTurn, null, 0, "");
+            mm.EndTurn(false);
+            Functions.DebugLogGD("DealNewCard for ranger: deck empty", "trace");
+            Functions.DebugLogGD("[DoItem] quiver fired", "");
+            Functions.DebugLogGD("a line without a key", "");
+            Functions.DebugLogGD("[turn] " + new string('x', 400), "");
+            UnityEngine.Debug.LogError("sample engine error");
+            Console.WriteLine("battle: hand=" + hero.BattleCards.GetPile(BattleMatch.DeckType.Hand).Count + " deck=" + hero.BattleCards.GetPile(BattleMatch.DeckType.Deck).Count
+                + " trait fired again=" + fired + " powerful=" + hero.GetAuraCharges("powerful") + " fired since last card=[" + string.Join(",", mm.ItemTraitsActivatedSinceLastCardCast) + "]");
         }
 
         private static string Describe(object o)

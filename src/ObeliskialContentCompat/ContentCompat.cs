@@ -1303,7 +1303,7 @@ namespace ObeliskialContentCompat
                     {
                         // Tokens resolve with the declaring type's and the method's generic
                         // arguments, so generic members resolve in context.
-                        System.Reflection.MemberInfo r = mod.ResolveMember(token, typeArgs, methodArgs);
+                        object r = oc.OperandType == System.Reflection.Emit.OperandType.InlineString ? mod.ResolveString(token) : (object)mod.ResolveMember(token, typeArgs, methodArgs);
                         if (r == null) Trace("[il] " + m.Name + " token 0x" + token.ToString("X8") + " -> NULL");
                     }
                     catch (Exception e)

@@ -129,7 +129,9 @@ public class Trait
     {
         string id = Globals.Instance.GetCanonicalTraitId(_trait, _character);
         if (_character != null && restrictedTraits.Contains(id) && MatchManager.Instance.ItemTraitsActivatedSinceLastCardCast.Contains(id + _character.SourceName)) return;
-        GetType().GetMethod(id)?.Invoke(this, new object[] { _theEvent, _character, _target, _auxInt, _auxString, _castedCard, id });
+        // A failing trait is swallowed.
+        try { GetType().GetMethod(id)?.Invoke(this, new object[] { _theEvent, _character, _target, _auxInt, _auxString, _castedCard, id }); }
+        catch { }
     }
 
     public void warmaiden(Enums.EventActivation theEvent, Character character, Character target, int auxInt, string auxString, CardRealtimeData castedCard, string trait)
