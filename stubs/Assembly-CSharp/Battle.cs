@@ -8,7 +8,7 @@ using UnityEngine;
 
 public static class BattleMatch
 {
-    public enum DeckType { Deck, Hand, Discard }
+    public enum DeckType { Deck, Hand }
     public class Team : List<Character> { }
 }
 
@@ -16,7 +16,7 @@ public class BattleCards
 {
     private readonly Dictionary<BattleMatch.DeckType, List<string>> piles = new Dictionary<BattleMatch.DeckType, List<string>>
     {
-        { BattleMatch.DeckType.Deck, new List<string>() }, { BattleMatch.DeckType.Hand, new List<string>() }, { BattleMatch.DeckType.Discard, new List<string>() },
+        { BattleMatch.DeckType.Deck, new List<string>() }, { BattleMatch.DeckType.Hand, new List<string>() },
     };
 
     public List<string> GetPile(BattleMatch.DeckType type) { return piles[type]; }

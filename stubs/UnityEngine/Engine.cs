@@ -360,8 +360,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) { Console.WriteLine(message); Application.Raise(message?.ToString(), "", LogType.Log); }
-
         public static void LogError(object message)
         {
             Console.WriteLine("Error: " + message);
