@@ -106,6 +106,7 @@ namespace Tests
             Assert.Equal(new[] { "arrowshot", "longshotrare" }, card.cardManagement.addCardList.Select(c => c.id));
             CardRealtimeData rare = (CardRealtimeData)f.Dict("_Cards")["longshotrare"];
             Assert.Equal("longshot", rare.UpgradedFrom);
+            Assert.Equal(new[] { "volley", "longshotrare" }, rare.Data.cardManagement.addCardList.Select(c => c.id));
             Assert.DoesNotContain("longshotrare", (System.Collections.Generic.List<string>)f.Dict("_CardListNotUpgradedByClass")[Enums.CardClass.Scout]);
         }
 

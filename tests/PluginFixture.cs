@@ -44,7 +44,7 @@ namespace Tests
                 + "\"description\": { \"descriptionId\": \"c_arrowshot_desc\" }, \"upgradesToRare\": \"longshotrare\", \"addCardList\": [\"arrowshot\", \"nosuchcard\", \"longshotrare\"], \"unknownProperty\": 1, \"cardClassSecondary\": 3, "
                 + "\"item\": \"{\\\"ID\\\": \\\"quiver\\\", \\\"CardToGain\\\": \\\"volley\\\", \\\"AuraCurseSetted\\\": \\\"darkflame\\\", \\\"AuracurseGain1\\\": \\\"darkflame\\\", "
                 + "\\\"AuracurseGain1SpecialValue\\\": {\\\"Use\\\": true, \\\"Name\\\": \\\"AuracurseSetCharges\\\", \\\"Multiplier\\\": 1.5}}\", \"sounds\": { \"soundHit\": \"bowhit\", \"soundRelease\": \"arrow release\", \"soundReleaseFemale\": \"wolfhowl\" } }");
-            Write(mod, "card/longshotrare.json", "{ \"id\": \"longshotrare\", \"cardName\": \"Long Shot\", \"cardUpgraded\": \"Rare\", \"upgradedFrom\": \"longshot\", \"energyCost\": \"x\", "
+            Write(mod, "card/longshotrare.json", "{ \"id\": \"longshotrare\", \"cardName\": \"Long Shot\", \"cardUpgraded\": \"Rare\", \"upgradedFrom\": \"longshot\", \"energyCost\": \"x\", \"cardManagement\": { \"addCardList\": [\"volley\", \"longshotrare\"] }, "
                 + "\"soundHit\": \"neverthere\", \"soundRelease\": \"latearrow\", \"soundReleaseFemale\": \"latehowl\" }");
             Write(mod, "card/volley.json", "{ \"energyCost\": 1 }");
             Write(mod, "card/broken.json", "{ \"id\": ");

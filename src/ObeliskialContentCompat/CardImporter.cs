@@ -34,28 +34,28 @@ namespace ObeliskialContentCompat
         private static readonly ConditionalWeakTable<Cards.Data.SoundData, string[]> SoundNames = new ConditionalWeakTable<Cards.Data.SoundData, string[]>();
         private static readonly string[] SoundSlots = { "soundhit", "soundrelease", "soundreleasefemale" };
 
+        // The links of the card being imported, wherever its JSON writes them.
+        private static string rareLink;
+        private static string[] addCardLinks;
         private static int skippedUnknown;
         private static int skippedUnconverted;
 
         internal static CardDataNew Import(JObject json, CardDataNew existing)
         {
             CardDataNew card = existing ?? ScriptableObject.CreateInstance<CardDataNew>();
-            string rare = null;
-            string[] addCards = null;
+            rareLink = null;
+            addCardLinks = null;
             foreach (JProperty p in json.Properties())
             {
-                string name = ContentCompat.Normalize(p.Name);
-                if (name == "upgradestorare") { rare = p.Value.Type == JTokenType.Null ? null : p.Value.ToString(); continue; }
-                if (name == "addcardlist") { addCards = Ids(p.Value); continue; }
                 object owner;
-                FieldInfo f = FindField(card, name, out owner);
+                FieldInfo f = FindField(card, ContentCompat.Normalize(p.Name), out owner);
                 if (f == null) { skippedUnknown++; continue; }
                 if (!Assign(owner, f, p.Value)) skippedUnconverted++;
             }
             if (!string.IsNullOrEmpty(card.id))
             {
-                if (!string.IsNullOrEmpty(rare)) PendingRareLinks[card.id] = rare;
-                if (addCards != null) PendingAddCardLists[card.id] = addCards;
+                if (!string.IsNullOrEmpty(rareLink)) PendingRareLinks[card.id] = rareLink;
+                if (addCardLinks != null) PendingAddCardLists[card.id] = addCardLinks;
             }
             if (card.name == null) card.name = card.id;
             return card;
@@ -82,7 +82,7 @@ namespace ObeliskialContentCompat
         private static string[] Ids(JToken token)
         {
             if (token is JArray arr) return arr.Select(t => t.ToString()).Where(s => s.Length > 0).ToArray();
-            return token.Type == JTokenType.Null ? null : new[] { token.ToString() };
+            return new[] { token.ToString() };
         }
 
         // A field of the card itself, else of a nested data block (created when null).
@@ -114,6 +114,10 @@ namespace ObeliskialContentCompat
         private static bool Assign(object owner, FieldInfo f, JToken token)
         {
             if (token.Type == JTokenType.Null) { f.SetValue(owner, null); return true; }
+            // These cards may not be imported yet: ContentCompat links them after every card.
+            string field = ContentCompat.Normalize(f.Name);
+            if (field == "upgradestorare") { rareLink = token.ToString(); return true; }
+            if (field == "addcardlist") { addCardLinks = Ids(token); return true; }
             if (IsBlock(f.FieldType) && token is JObject obj)
             {
                 object block = f.GetValue(owner) ?? Activator.CreateInstance(f.FieldType);
@@ -126,16 +130,16 @@ namespace ObeliskialContentCompat
                 }
                 return true;
             }
-            object value;
             if (f.FieldType == typeof(AudioClip) && owner is Cards.Data.SoundData sound)
             {
-                int slot = Array.IndexOf(SoundSlots, ContentCompat.Normalize(f.Name));
+                int slot = Array.IndexOf(SoundSlots, field);
                 AudioClip clip = GetAudio?.Invoke(token.ToString());
                 if (clip != null) { f.SetValue(owner, clip); return true; }
                 if (slot < 0) return false;
                 SoundNames.GetValue(sound, s => new string[SoundSlots.Length])[slot] = token.ToString();
                 return true;
             }
+            object value;
             if (!TryConvert(token, f.FieldType, out value)) return false;
             f.SetValue(owner, value);
             return true;
