@@ -1060,8 +1060,6 @@ namespace ObeliskialContentCompat
                 string canonical = Globals.Instance.GetCanonicalTraitId(_trait, _character);
                 HarmonyLib.Traverse tv = new HarmonyLib.Traverse(__instance);
 
-                UnityEngine.Random.InitState(DateTime.Now.Millisecond);
-
                 // The cache key joins the runtime trait class and the canonical id, e.g.
                 // "Trait|somekey". Subclasses of Trait therefore get separate entries.
                 string key = ((object)__instance).GetType().FullName + "|" + canonical;

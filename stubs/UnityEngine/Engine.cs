@@ -376,12 +376,6 @@ namespace UnityEngine
         public static float time { get { return (float)Clock.Elapsed.TotalSeconds; } }
         public static float realtimeSinceStartup { get { return (float)Clock.Elapsed.TotalSeconds; } }
     }
-
-    public static class Random
-    {
-        private static System.Random rng = new System.Random();
-        public static void InitState(int seed) { rng = new System.Random(seed); }
-    }
 }
 
 namespace UnityEngine.SceneManagement
