@@ -1899,6 +1899,7 @@ namespace ObeliskialContentCompat
                 tex.wrapMode = TextureWrapMode.Clamp;
                 tex.anisoLevel = 1;
                 tex.Apply(false, false);
+                UnityEngine.Object.Destroy(raw);
                 return tex;
             }
             catch (Exception e)

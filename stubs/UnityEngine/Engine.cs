@@ -44,6 +44,9 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
+        // A destroyed object is no longer found by Resources.FindObjectsOfTypeAll.
+        public static void Destroy(Object obj) { lock (All) All.Remove(obj); }
+
         public override string ToString() { return name; }
     }
 
