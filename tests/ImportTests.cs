@@ -33,7 +33,7 @@ namespace Tests
             SubClassData ranger = (SubClassData)f.Dict("_SubClassSource")["ranger"];
             Assert.Same(trait, ranger.Trait0);
             Assert.Same(ranger.Trait0, Globals.Instance.GetSubClassData("ranger").Trait0);
-            Assert.Contains("Imported 7 items + 3 cards", f.Log);
+            Assert.Contains("Imported 8 items + 3 cards", f.Log);
         }
 
         [Fact]
@@ -76,6 +76,7 @@ namespace Tests
         {
             TraitData trait = (TraitData)f.Dict("_TraitsSource")["eagleeye"];
             Assert.Same(f.Dict("_KeyNotes")["focused"], Assert.Single(trait.KeyNotes));
+            Assert.Equal(new[] { "focused", "steady" }, ((TraitData)f.Dict("_TraitsSource")["quickshot"]).KeyNotes.Select(k => k.Id));
         }
 
         [Fact]

@@ -23,9 +23,10 @@ namespace Tests
         {
             string mod = Path.Combine(Root, "config", "Obeliskial_importing", "testmod");
             Write(mod, "trait/eagleeye.json", "{ \"ID\": \"eagleeye\", \"TraitName\": \"Eagle Eye\", \"Description\": \"Aim.\", \"Activation\": \"BeginTurn\", \"KeyNotes\": \"focused\" }");
-            Write(mod, "trait/quickshot.json", "{ \"ID\": \"quickshot\", \"TraitName\": \"Quicker Shot\" }");
+            Write(mod, "trait/quickshot.json", "{ \"ID\": \"quickshot\", \"TraitName\": \"Quicker Shot\", \"KeyNotes\": [\"focused\", \"steady\"] }");
             Write(mod, "trait/bad.json", "{ \"ID\": ");
             Write(mod, "keynotes/focused.json", "{ \"ID\": \"focused\" }");
+            Write(mod, "keynotes/steady.json", "{ \"ID\": \"steady\" }");
             Write(mod, "perk/sharp.json", "{}");
             Write(mod, "subclass/rangerfile.json", "{ \"SubClassName\": \"Ranger\", \"HeroClassSecondary\": \"Warrior\", \"Blocked\": true, \"AutoUnlock\": true, \"Trait0\": \"eagleeye\", "
                 + "\"Item\": \"{\\\"ID\\\": \\\"huntersbow\\\", \\\"CardToGain\\\": \\\"longshot\\\", \\\"CardToGainList\\\": [\\\"arrowshot\\\", \\\"nosuchcard\\\"]}\", "

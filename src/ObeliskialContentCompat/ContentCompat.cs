@@ -1514,8 +1514,9 @@ namespace ObeliskialContentCompat
             public string Id;          // referenced id
             public bool IsList;        // member takes a list/array
             public Type WantedType;    // narrow the resolution attempt
+            public List<object> Gathered; // shared by the ids of one list member
         }
-        private class PendingMarker { public string Id; public bool IsList; public Type WantedType; }
+        private class PendingMarker { public string Id; public List<string> Ids; public bool IsList; public Type WantedType; }
 
         private static void ResolvePending()
         {
@@ -1559,13 +1560,14 @@ namespace ObeliskialContentCompat
                     Type mt = GetMemberType(p.Member);
                     bool isListLike = p.IsList || mt.IsArray || (mt.IsGenericType && mt.GetGenericTypeDefinition() == typeof(List<>));
                     // A list or array member is replaced by a new collection holding only the
-                    // resolved objects of its element type. One resolved card for a CardDataNew[]
-                    // member gives a one-element array.
+                    // resolved objects of its element type, those of the member's earlier ids
+                    // included. One resolved card for a CardDataNew[] member gives a one-element
+                    // array.
                     if (isListLike)
                     {
                         Type elem = mt.IsArray ? mt.GetElementType() : mt.GetGenericArguments().FirstOrDefault();
                         if (elem == null) continue;
-                        List<object> gathered = new List<object>();
+                        List<object> gathered = p.Gathered;
                         IEnumerable e = resolved as IEnumerable;
                         if (e != null && !(resolved is string))
                         {
@@ -2460,7 +2462,9 @@ namespace ObeliskialContentCompat
                     {
                         // References are not resolved here. They are queued and set by
                         // ResolvePending once every file is loaded.
-                        Pending.Add(new PendingReference { Target = target, Member = mi, Id = marker.Id, IsList = marker.IsList, WantedType = marker.WantedType });
+                        List<object> gathered = new List<object>();
+                        foreach (string id in marker.Ids ?? new List<string> { marker.Id })
+                            Pending.Add(new PendingReference { Target = target, Member = mi, Id = id, IsList = marker.IsList, WantedType = marker.WantedType, Gathered = gathered });
                         continue;
                     }
                     if (value != null) SetMember(mi, target, value);
@@ -2512,13 +2516,15 @@ namespace ObeliskialContentCompat
                     return null;
                 }
                 IList list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elem));
+                List<string> ids = new List<string>();
                 foreach (JToken item in arr)
                 {
                     object v = ConvertToken(item, elem);
                     PendingMarker pm = v as PendingMarker;
-                    if (pm != null) return pm;
-                    if (v != null) list.Add(v);
+                    if (pm != null) ids.Add(pm.Id);
+                    else if (v != null) list.Add(v);
                 }
+                if (ids.Count > 0) return new PendingMarker { Id = ids[0], Ids = ids, IsList = true, WantedType = elem };
                 if (targetType.IsArray)
                 {
                     Array a = Array.CreateInstance(elem, list.Count);
