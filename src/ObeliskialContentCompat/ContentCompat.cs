@@ -355,7 +355,6 @@ namespace ObeliskialContentCompat
             else if (lang == "sv") lang = "svenska";
             try
             {
-                int shown = 0;
                 foreach (string dir in System.IO.Directory.GetDirectories(Paths.PluginPath))
                 {
                     // Only plugin folders that contain a moretranslations.txt are read. A later
@@ -375,7 +374,7 @@ namespace ObeliskialContentCompat
                         string val = line.Substring(eq + 1);
                         if (key.EndsWith("_description")) ModTraitDescriptions[key.Substring(0, key.Length - "_description".Length)] = val;
                         else ModTraitNames[key] = val;
-                        try { Texts.Instance.SetText("traits_" + key, val); shown++; } catch { }
+                        try { Texts.Instance.SetText("traits_" + key, val); } catch { }
                     }
                 }
             }
@@ -410,7 +409,6 @@ namespace ObeliskialContentCompat
         {
             Globals g = Globals.Instance;
             if (g == null) return;
-            int n = 0;
             foreach (string fname in new[] { "_TraitsSource", "_Traits" })
             {
                 try
@@ -422,7 +420,7 @@ namespace ObeliskialContentCompat
                     foreach (System.Collections.DictionaryEntry de in dict)
                     {
                         TraitData td = de.Value as TraitData;
-                        if (td != null && ApplyModTraitTextTo(td)) n++;
+                        if (td != null) ApplyModTraitTextTo(td);
                     }
                 }
                 catch { }
@@ -1062,7 +1060,7 @@ namespace ObeliskialContentCompat
 
                 // The cache key joins the runtime trait class and the canonical id, e.g.
                 // "Trait|somekey". Subclasses of Trait therefore get separate entries.
-                string key = ((object)__instance).GetType().FullName + "|" + canonical;
+                string key = __instance.GetType().FullName + "|" + canonical;
                 Action<Trait, Enums.EventActivation, Character, Character, int, string, Cards.CardRealtimeData, string> fn;
                 if (!TraitDispatch.TryGetValue(key, out fn))
                 {
@@ -1428,14 +1426,13 @@ namespace ObeliskialContentCompat
         // Retextures a cloned figure: only renderers carrying a SpriteSkin get the new sprite.
         private static void SwapSprites(GameObject root, Sprite sprite)
         {
-            int n = 0;
             foreach (SpriteRenderer sr in root.GetComponentsInChildren<SpriteRenderer>(true))
             {
                 if (sr == null || sr.sprite == null) continue;
                 bool skinned = false;
                 foreach (Component comp in sr.GetComponents<Component>())
-                    if (comp != null && ((object)comp).GetType().Name == "SpriteSkin") { skinned = true; break; }
-                if (skinned) { sr.sprite = sprite; n++; }
+                    if (comp != null && comp.GetType().Name == "SpriteSkin") { skinned = true; break; }
+                if (skinned) sr.sprite = sprite;
             }
         }
 
@@ -2003,9 +2000,7 @@ namespace ObeliskialContentCompat
                 if (!string.IsNullOrEmpty(crd.UpgradedFrom)) baseId = crd.UpgradedFrom;
                 string nm = Texts.Instance.GetText("c_" + TruncateCardId(baseId) + "_name", "cards");
                 if (!string.IsNullOrEmpty(nm)) crd.CardName = nm;
-                string baseIdF = crd.Id;
-                if (!string.IsNullOrEmpty(crd.UpgradedFrom)) baseIdF = crd.UpgradedFrom;
-                string fl = Texts.Instance.GetText("c_" + TruncateCardId(baseIdF) + "_fluff", "cards");
+                string fl = Texts.Instance.GetText("c_" + TruncateCardId(baseId) + "_fluff", "cards");
                 if (!string.IsNullOrEmpty(fl)) crd.Fluff = fl;
             }
             catch { }
