@@ -181,12 +181,12 @@ namespace ObeliskialContentCompat
             if (!TraceEnabled()) return;
             isolatedProbeDone = true;
             Trace("[iso] probing with " + c.Id);
-            try { Trace("[iso] P1 " + P1(c)); } catch (Exception e) { Trace("[iso] P1 FAILED: " + Describe(e)); }
-            try { Trace("[iso] P6 " + P6(c)); } catch (Exception e) { Trace("[iso] P6 FAILED: " + Describe(e)); }
-            try { Trace("[iso] P2 " + P2(c)); } catch (Exception e) { Trace("[iso] P2 FAILED: " + Describe(e)); }
-            try { Trace("[iso] P3 " + P3(c)); } catch (Exception e) { Trace("[iso] P3 FAILED: " + Describe(e)); }
-            try { Trace("[iso] P4 " + P4(c)); } catch (Exception e) { Trace("[iso] P4 FAILED: " + Describe(e)); }
-            try { Trace("[iso] P5 " + P5(c)); } catch (Exception e) { Trace("[iso] P5 FAILED: " + Describe(e)); }
+            try { Trace("[iso] P1 " + ProbeEffectCharges(c)); } catch (Exception e) { Trace("[iso] P1 FAILED: " + Describe(e)); }
+            try { Trace("[iso] P6 " + ProbeTraitText(c)); } catch (Exception e) { Trace("[iso] P6 FAILED: " + Describe(e)); }
+            try { Trace("[iso] P2 " + ProbeSetAuraTrait(c)); } catch (Exception e) { Trace("[iso] P2 FAILED: " + Describe(e)); }
+            try { Trace("[iso] P3 " + ProbeScrollCombatText(c)); } catch (Exception e) { Trace("[iso] P3 FAILED: " + Describe(e)); }
+            try { Trace("[iso] P4 " + ProbePlayEffectAC(c)); } catch (Exception e) { Trace("[iso] P4 FAILED: " + Describe(e)); }
+            try { Trace("[iso] P5 " + ProbeWarmaiden(c)); } catch (Exception e) { Trace("[iso] P5 FAILED: " + Describe(e)); }
         }
         // Prefix on MatchManager.Update: a state snapshot every 60 frames.
         private static int lastBeatFrame = -999;
@@ -228,9 +228,9 @@ namespace ObeliskialContentCompat
             try {
                 // events lists at most the first four entries. Counts print -1 when the field is
                 // not a collection.
-                System.Collections.IList lst2 = t.Field("eventList").GetValue<object>() as System.Collections.IList;
-                if (lst2 != null && lst2.Count > 0)
-                    for (int i2 = 0; i2 < lst2.Count && i2 < 4; i2++) evs += lst2[i2] + ",";
+                System.Collections.IList events = t.Field("eventList").GetValue<object>() as System.Collections.IList;
+                if (events != null && events.Count > 0)
+                    for (int i = 0; i < events.Count && i < 4; i++) evs += events[i] + ",";
             } catch { }
             string script = "-";
             try { script = t.Field("newTurnScript").GetValue<NewTurn>() == null ? "NULL" : "ok"; } catch { script = "?"; }
@@ -253,7 +253,7 @@ namespace ObeliskialContentCompat
         /// Patches one method with the TraceLabel prefix, which traces the
         /// given label each time the method is entered.
         /// </summary>
-        private static void PatchM(Harmony h, Type t, string name, string label)
+        private static void PatchTraceLabel(Harmony h, Type t, string name, string label)
         {
             try
             {
@@ -787,34 +787,34 @@ namespace ObeliskialContentCompat
             try
             {
                 // The import runs when the game-content routine finishes.
-                MethodInfo creGc = AccessTools.Method(typeof(Globals), "CreateGameContent");
-                if (creGc != null)
+                MethodInfo createGameContent = AccessTools.Method(typeof(Globals), "CreateGameContent");
+                if (createGameContent != null)
                 {
-                    harmony.Patch(creGc, postfix: new HarmonyMethod(typeof(ContentCompat).GetMethod("CreateGameContentPostfix",
+                    harmony.Patch(createGameContent, postfix: new HarmonyMethod(typeof(ContentCompat).GetMethod("CreateGameContentPostfix",
                         BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)));
-                    Harmony.GetPatchInfo(creGc);
+                    Harmony.GetPatchInfo(createGameContent);
                 }
 
                 // Postfix on the description builder: fixes item wording and
                 // aura/curse sprite names in the finished text.
-                MethodInfo sdn = typeof(Cards.Utility.CardDescriptionUtility)
+                MethodInfo setDescriptionNew = typeof(Cards.Utility.CardDescriptionUtility)
                     .GetMethod("SetDescriptionNew", BindingFlags.Public | BindingFlags.Static,
                         null, new Type[] { typeof(Cards.CardRealtimeData), typeof(bool), typeof(Character), typeof(bool) }, null);
-                if (sdn != null)
-                    harmony.Patch(sdn, postfix: new HarmonyMethod(typeof(ContentCompat).GetMethod("SetDescriptionNewPostfix",
+                if (setDescriptionNew != null)
+                    harmony.Patch(setDescriptionNew, postfix: new HarmonyMethod(typeof(ContentCompat).GetMethod("SetDescriptionNewPostfix",
                         BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)));
                 PatchDynamicEnchantmentX();
                 PatchSoundLazyResolve();
                 // Trait hover texts are re-applied when the popup opens.
-                MethodInfo trio = AccessTools.Method(typeof(TraitRollOver), "OnMouseEnter");
-                if (trio != null) {
-                    harmony.Patch(trio,
+                MethodInfo onMouseEnter = AccessTools.Method(typeof(TraitRollOver), "OnMouseEnter");
+                if (onMouseEnter != null) {
+                    harmony.Patch(onMouseEnter,
                         prefix: new HarmonyMethod(typeof(ContentCompat).GetMethod("TraitRollOverOnMouseEnterPrefix",
                             BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)));
-                    MethodInfo psm = AccessTools.Method(typeof(PopupManager), "SetTrait",
+                    MethodInfo popupSetTrait = AccessTools.Method(typeof(PopupManager), "SetTrait",
                         new Type[] { typeof(TraitData), typeof(bool) });
-                    if (psm != null)
-                        harmony.Patch(psm,
+                    if (popupSetTrait != null)
+                        harmony.Patch(popupSetTrait,
                             prefix: new HarmonyMethod(typeof(ContentCompat).GetMethod("PopupManagerSetTraitPrefix",
                                 BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)));
                 }
@@ -824,9 +824,9 @@ namespace ObeliskialContentCompat
                 foreach (Type[] sig in new Type[][] {
                         new Type[] { typeof(TraitData), typeof(int) },
                         new Type[] { typeof(string), typeof(int) } }) {
-                    MethodInfo trs = AccessTools.Method(typeof(TraitRollOver), "SetTrait", sig);
-                    if (trs != null) {
-                        harmony.Patch(trs, postfix: tcPostfix);
+                    MethodInfo setTrait = AccessTools.Method(typeof(TraitRollOver), "SetTrait", sig);
+                    if (setTrait != null) {
+                        harmony.Patch(setTrait, postfix: tcPostfix);
                     }
                 }
 
@@ -872,9 +872,9 @@ namespace ObeliskialContentCompat
                 } else Log.LogWarning("[heroskin] HeroSelection.SetSkin not found");
 
                 // Subclasses marked as initially unlocked count as unlocked.
-                MethodInfo ihuMi = AccessTools.Method(typeof(PlayerManager), "IsHeroUnlocked", new Type[] { typeof(string) });
-                if (ihuMi != null) {
-                    harmony.Patch(ihuMi, postfix: new HarmonyMethod(typeof(ContentCompat).GetMethod("IsHeroUnlockedPostfix",
+                MethodInfo isHeroUnlocked = AccessTools.Method(typeof(PlayerManager), "IsHeroUnlocked", new Type[] { typeof(string) });
+                if (isHeroUnlocked != null) {
+                    harmony.Patch(isHeroUnlocked, postfix: new HarmonyMethod(typeof(ContentCompat).GetMethod("IsHeroUnlockedPostfix",
                         BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)));
                     Log.LogInfo("[unlock] PlayerManager.IsHeroUnlocked hooked");
                 }
@@ -897,12 +897,12 @@ namespace ObeliskialContentCompat
             {
                 MethodInfo gd = AccessTools.Method(typeof(Functions), "DebugLogGD", new Type[] { typeof(string), typeof(string) });
                 if (gd != null) h.Patch(gd, prefix: new HarmonyMethod(typeof(ContentCompat), "DebugLogGdPrefix"));
-                PatchM(h, typeof(MatchManager), "Start", "MM.Start");
-                PatchM(h, typeof(MatchManager), "FinishLoadTurnData", "MM.FinishLoadTurnData");
-                PatchM(h, typeof(MatchManager), "NewGame", "MM.NewGame");
-                PatchM(h, typeof(MatchManager), "LoadTurnData", "MM.LoadTurnData");
-                PatchM(h, typeof(MatchManager), "NextTurnFunction", "MM.NextTurnFunction");
-                PatchM(h, typeof(MatchManager), "NextTurnAfterClean", "MM.NextTurnAfterClean");
+                PatchTraceLabel(h, typeof(MatchManager), "Start", "MM.Start");
+                PatchTraceLabel(h, typeof(MatchManager), "FinishLoadTurnData", "MM.FinishLoadTurnData");
+                PatchTraceLabel(h, typeof(MatchManager), "NewGame", "MM.NewGame");
+                PatchTraceLabel(h, typeof(MatchManager), "LoadTurnData", "MM.LoadTurnData");
+                PatchTraceLabel(h, typeof(MatchManager), "NextTurnFunction", "MM.NextTurnFunction");
+                PatchTraceLabel(h, typeof(MatchManager), "NextTurnAfterClean", "MM.NextTurnAfterClean");
                 MethodInfo decks = AccessTools.Method(typeof(MatchManager), "GenerateDecks");
                 if (decks != null)
                     h.Patch(decks, prefix: new HarmonyMethod(typeof(ContentCompat), "GenerateDecksPrefix"),
@@ -913,12 +913,12 @@ namespace ObeliskialContentCompat
                 MethodInfo share = AccessTools.Method(typeof(MatchManager), "NET_ShareDecks");
                 if (share != null)
                     h.Patch(share, prefix: new HarmonyMethod(typeof(ContentCompat), "ShareDecksPrefix"));
-                PatchM(h, typeof(MatchManager), "SetActiveCharacter", "MM.SetActiveCharacter");
-                PatchM(h, typeof(Character), "BeginTurn", "Char.BeginTurn");
-                PatchM(h, typeof(Character), "BeginTurnPerks", "Char.BeginTurnPerks");
-                PatchM(h, typeof(Hero), "BeginTurn", "Hero.BeginTurn");
-                PatchM(h, typeof(Hero), "BeginTurnPerks", "Hero.BeginTurnPerks");
-                PatchM(h, typeof(NPC), "BeginTurnPerks", "NPC.BeginTurnPerks");
+                PatchTraceLabel(h, typeof(MatchManager), "SetActiveCharacter", "MM.SetActiveCharacter");
+                PatchTraceLabel(h, typeof(Character), "BeginTurn", "Char.BeginTurn");
+                PatchTraceLabel(h, typeof(Character), "BeginTurnPerks", "Char.BeginTurnPerks");
+                PatchTraceLabel(h, typeof(Hero), "BeginTurn", "Hero.BeginTurn");
+                PatchTraceLabel(h, typeof(Hero), "BeginTurnPerks", "Hero.BeginTurnPerks");
+                PatchTraceLabel(h, typeof(NPC), "BeginTurnPerks", "NPC.BeginTurnPerks");
                 MethodInfo stop = AccessTools.Method(typeof(MatchManager), "StopCoroutines");
                 if (stop != null)
                     h.Patch(stop, prefix: new HarmonyMethod(typeof(ContentCompat), "StopCoroutinesPrefix"));
@@ -1335,12 +1335,12 @@ namespace ObeliskialContentCompat
         /// Single game calls run once, in isolation, against the first hero
         /// seen in a match.
         /// </summary>
-        private static string P1(Character c) { return "EffectCharges=" + c.EffectCharges("stanzaiii"); }
-        private static string P2(Character c) { c.SetAuraTrait(c, "powerful", 3, true); return "SetAuraTrait ok"; }
-        private static string P3(Character c) { ((CharacterItem)c.HeroItem).ScrollCombatText("probe", (Enums.CombatScrollEffectType)7); return "ScrollCombatText ok"; }
-        private static string P4(Character c) { EffectsManager.Instance.PlayEffectAC("powerful", true, ((CharacterItem)c.HeroItem).CharImageT, false, 0f, false); return "PlayEffectAC ok"; }
-        private static string P5(Character c) { new Trait().warmaiden(Enums.EventActivation.BeginTurn, c, null, 0, "", null, "warmaiden"); return "warmaiden ok"; }
-        private static string P6(Character c) { return "text=" + Texts.Instance.GetText("traits_Warmaiden", ""); }
+        private static string ProbeEffectCharges(Character c) { return "EffectCharges=" + c.EffectCharges("stanzaiii"); }
+        private static string ProbeSetAuraTrait(Character c) { c.SetAuraTrait(c, "powerful", 3, true); return "SetAuraTrait ok"; }
+        private static string ProbeScrollCombatText(Character c) { ((CharacterItem)c.HeroItem).ScrollCombatText("probe", (Enums.CombatScrollEffectType)7); return "ScrollCombatText ok"; }
+        private static string ProbePlayEffectAC(Character c) { EffectsManager.Instance.PlayEffectAC("powerful", true, ((CharacterItem)c.HeroItem).CharImageT, false, 0f, false); return "PlayEffectAC ok"; }
+        private static string ProbeWarmaiden(Character c) { new Trait().warmaiden(Enums.EventActivation.BeginTurn, c, null, 0, "", null, "warmaiden"); return "warmaiden ok"; }
+        private static string ProbeTraitText(Character c) { return "text=" + Texts.Instance.GetText("traits_Warmaiden", ""); }
 
         /// <summary>
         /// Exercises Globals.GetCanonicalTraitId, GetTraitData and a reflected
@@ -2014,11 +2014,11 @@ namespace ObeliskialContentCompat
             try
             {
                 Globals g = Globals.Instance;
-                var n = typeof(Globals).GetProperty("CardsDescriptionNormalized",
+                var cache = typeof(Globals).GetProperty("CardsDescriptionNormalized",
                     BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
                     ?.GetValue(g, null) as IDictionary;
                 // The cache entry is removed first so the builder does not hand back the old text.
-                if (n != null && n.Contains(crd.Id)) n.Remove(crd.Id);
+                if (cache != null && cache.Contains(crd.Id)) cache.Remove(crd.Id);
                 MethodInfo mi = typeof(Cards.Utility.CardDescriptionUtility).GetMethod(
                     "SetDescriptionNew", BindingFlags.Public | BindingFlags.Static, null,
                     new Type[] { typeof(Cards.CardRealtimeData), typeof(bool), typeof(Character), typeof(bool) }, null);
@@ -2029,7 +2029,7 @@ namespace ObeliskialContentCompat
                 {
                     crd.DescriptionNormalized = cn;
                     // The cache is rewritten so it matches the card's text.
-                    if (n != null) n[crd.Id] = cn;
+                    if (cache != null) cache[crd.Id] = cn;
                 }
             }
             catch { }
@@ -2100,9 +2100,9 @@ namespace ObeliskialContentCompat
                 __0.DescriptionNormalized = nd;
                 // Keep the description cache in sync with the card.
                 Globals g = Globals.Instance;
-                var n = typeof(Globals).GetProperty("CardsDescriptionNormalized",
+                var cache = typeof(Globals).GetProperty("CardsDescriptionNormalized",
                     BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)?.GetValue(g, null) as IDictionary;
-                if (n != null && n.Contains(__0.Id)) n[__0.Id] = nd;
+                if (cache != null && cache.Contains(__0.Id)) cache[__0.Id] = nd;
             }
             catch { }
         }
