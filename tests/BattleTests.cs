@@ -37,7 +37,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J15_TraitDispatchRunsThroughCachedDelegatesAndKeepsTheRestrictedCheck()
+        public void TraitDispatchRunsThroughCachedDelegatesAndKeepsTheRestrictedCheck()
         {
             string log = DispatchRun.Value;
             Assert.Contains("[trait] Trait.DoTrait dispatch replaced with cached delegates", log);
@@ -56,7 +56,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J16_BattleTraceWritesTheTurn()
+        public void BattleTraceWritesTheTurn()
         {
             string log = TraceRun.Value;
             foreach (string line in new[] {

@@ -16,7 +16,7 @@ namespace Tests
         private SoundData Sounds(string card) { return ((CardDataNew)f.Dict("_CardsSource")[card]).sounds; }
 
         [Fact]
-        public void J4_InlineItemsJoinItemDataWithTheirCards()
+        public void InlineItemsJoinItemDataWithTheirCards()
         {
             ItemData bow = (ItemData)f.Dict("_ItemDataSource")["huntersbow"];
             Assert.Same(bow, Ranger.Item);
@@ -28,7 +28,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_PngsDecodeAndJsonNamesThem()
+        public void PngsDecodeAndJsonNamesThem()
         {
             Assert.Equal("portrait", Ranger.SpritePortrait.name);
             Assert.Equal(new Vector2(330f, 516f), Ranger.SpritePortrait.rect.size);
@@ -54,7 +54,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_GameObjectCloneIsScaledFlippedAndReskinned()
+        public void GameObjectCloneIsScaledFlippedAndReskinned()
         {
             GameObject clone = ((SkinData)f.Dict("_SkinDataSource")["huntress"]).SkinGo;
             GameObject original = Ranger.GameObjectAnimated;
@@ -79,7 +79,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_SoundsResolveAtImportAndWhenPlayed()
+        public void SoundsResolveAtImportAndWhenPlayed()
         {
             SoundData s = Sounds("longshot");
             Assert.Same(AudioManager.Instance.audioLibrary["bowhit"], s.soundHit);
@@ -108,7 +108,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_ImportedTraitIdsArePublishedInTheSameList()
+        public void ImportedTraitIdsArePublishedInTheSameList()
         {
             Assert.Same(f.TraitIdsBeforeImport, Obeliskial_Content.Content.medsCustomTraitsSource);
             Assert.Equal(new[] { "eagleeye", "quickshot" }, f.TraitIdsBeforeImport.OrderBy(x => x));

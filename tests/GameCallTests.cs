@@ -29,7 +29,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J8_ModTraitTextsNameTraitsAndApplyOnHover()
+        public void ModTraitTextsNameTraitsAndApplyOnHover()
         {
             Assert.Equal("Hawk Eye", ((TraitData)f.Dict("_TraitsSource")["eagleeye"]).TraitName);
             Assert.Equal("Sharp.", Trait("eagleeye").Description);
@@ -74,7 +74,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J10_AssignTraitClearsAStaleSlotZeroButKeepsAKnownOne()
+        public void AssignTraitClearsAStaleSlotZeroButKeepsAKnownOne()
         {
             SubClassData sc = Globals.Instance.GetSubClassData("ranger");
             Hero stale = new Hero { SubclassName = "Ranger", HeroData = new HeroData { HeroSubClass = sc }, Traits = new[] { "oldtrait", "", "" } };
@@ -87,14 +87,14 @@ namespace Tests
         }
 
         [Fact]
-        public void J11_InitialUnlockCountsAsUnlocked()
+        public void InitialUnlockCountsAsUnlocked()
         {
             Assert.True(PlayerManager.Instance.IsHeroUnlocked("ranger"));
             Assert.False(PlayerManager.Instance.IsHeroUnlocked("nosuchhero"));
         }
 
         [Fact]
-        public void J12_DescriptionsUseTargetWordingAndAuraIds()
+        public void DescriptionsUseTargetWordingAndAuraIds()
         {
             CardRealtimeData card = (CardRealtimeData)f.Dict("_Cards")["longshot"];
             Assert.Equal("Deal 4 damage X = target's <sprite name=darkflame> charges", card.DescriptionNormalized);
@@ -124,7 +124,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J13_EnchantmentXIsTheTargetsChargesTimesTheMultiplier()
+        public void EnchantmentXIsTheTargetsChargesTimesTheMultiplier()
         {
             NPC target = new NPC { Id = "target" };
             target.SetAuraTrait(null, "darkflame", 3, false);
@@ -153,7 +153,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J14_HeroSelectionRebasesImportedFramesAndLogs()
+        public void HeroSelectionRebasesImportedFramesAndLogs()
         {
             Sprite centered = ((SkinData)f.Dict("_SkinDataSource")["huntress"]).SpritePortrait;
             HeroSelection hs = new GameObject("hs").AddComponent<HeroSelection>();

@@ -12,7 +12,7 @@ namespace Tests
         public ImportTests(PluginFixture fixture) { f = fixture; }
 
         [Fact]
-        public void J1_AwakeLogsRegistersAndHooks()
+        public void AwakeLogsRegistersAndHooks()
         {
             Assert.Contains("Obeliskial Content (Compat) initialized", f.Log);
             Assert.Contains("Obeliskial Content", Obeliskial_Essentials.Essentials.RegisteredMods);
@@ -23,7 +23,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_DataFilesBecomeGameObjectsInGlobals()
+        public void DataFilesBecomeGameObjectsInGlobals()
         {
             TraitData trait = (TraitData)f.Dict("_TraitsSource")["eagleeye"];
             Assert.Equal("eagleeye", trait.Id);
@@ -37,7 +37,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J3_CardsImportIntoSourceAndRuntime()
+        public void CardsImportIntoSourceAndRuntime()
         {
             CardDataNew card = (CardDataNew)f.Dict("_CardsSource")["longshot"];
             CardRealtimeData rt = (CardRealtimeData)f.Dict("_Cards")["longshot"];
